@@ -7,7 +7,7 @@ namespace ZalreNix
 
     /// <summary>
     /// Wraps one WCF query client; every connection it hands out sends its requests through that
-    /// client, so disposing it makes those connections fail with CommunicatorExpired once the weak
+    /// client, so disposing it makes those connections fail with ConnectionClosed once the weak
     /// reference is cleared or collected.
     /// </summary>
     internal sealed class Communicator : ICommunicator
@@ -163,12 +163,12 @@ namespace ZalreNix
             catch (EndpointNotFoundException exception)
             {
                 LogCommunicationError(exception);
-                throw new FatalException(FatalErrorCode.ServiceIsUnavailable, exception);
+                throw new FatalException(FatalErrorCode.ServiceDoesNotExist, exception);
             }
             catch (ProtocolException exception)
             {
                 LogCommunicationError(exception);
-                throw new FatalException(FatalErrorCode.MisusageOfInterface, exception);
+                throw new FatalException(FatalErrorCode.IncompatibleService, exception);
             }
             catch (AddressAccessDeniedException exception)
             {
@@ -178,12 +178,12 @@ namespace ZalreNix
             catch (CommunicationException exception)
             {
                 LogCommunicationError(exception);
-                throw new CommunicatorException(CommunicatorErrorCode.CommunicationError, exception);
+                throw new CommunicatorException(CommunicatorErrorCode.ServerUnreachable, exception);
             }
             catch (TimeoutException exception)
             {
                 LogCommunicationError(exception);
-                throw new CommunicatorException(CommunicatorErrorCode.TimeoutIsExpired, exception);
+                throw new CommunicatorException(CommunicatorErrorCode.OperationTimeout, exception);
             }
             catch (Exception exception)
             {
@@ -198,5 +198,8 @@ namespace ZalreNix
         }
 
         private delegate int ServiceInvoker();
+
+        private readonly QueryServiceClient _serviceClient;
+        private readonly Logger _logger;
     }
 }

@@ -62,7 +62,7 @@ namespace ZalreNix
             catch (Exception exception)
             {
                 LogBuildingError(exception);
-                throw new FatalException(FatalErrorCode.ServiceIsUnavailable, exception);
+                throw new FatalException(FatalErrorCode.ServiceDoesNotExist, exception);
             }
         }
 
@@ -82,18 +82,19 @@ namespace ZalreNix
             catch (TimeoutException exteption)
             {
                 LogBuildingError(exteption);
-                throw new CommunicatorException(CommunicatorErrorCode.TimeoutIsExpired, exteption);
+                throw new CommunicatorException(CommunicatorErrorCode.OperationTimeout, exteption);
             }
             catch (Exception exception)
             {
                 LogBuildingError(exception);
-                throw new FatalException(FatalErrorCode.ServiceIsUnavailable, exception);
+                throw new FatalException(FatalErrorCode.ServiceDoesNotExist, exception);
             }
 
         }
 
         /// <summary>
-        /// GetMetadataAsync has no timeout of its own, so the task is waited on with one.
+        /// The metadata task made from BeginGetMetadata/EndGetMetadata has no timeout of its own,
+        /// so it is waited on with one.
         /// </summary>
         private MetadataSet QueryServiceMetadataSet(Uri serviceMexUri, TimeSpan timeout)
         {
@@ -108,7 +109,7 @@ namespace ZalreNix
                         ResolveMetadataReferences = true
                     };
 
-                System.Threading.Tasks.Task<MetadataSet> task = client.GetMetadataAsync();
+                System.Threading.Tasks.Task<MetadataSet> task = System.Threading.Tasks.Task<MetadataSet>.Factory.FromAsync(client.BeginGetMetadata, client.EndGetMetadata, null);
                 using (System.Threading.CancellationTokenSource tokenSource = new System.Threading.CancellationTokenSource())
                 {
                     // A timeout above int.MaxValue milliseconds (about 24.8 days) overflows this
@@ -170,7 +171,7 @@ namespace ZalreNix
             catch (Exception exception)
             {
                 LogBuildingError(exception);
-                throw new FatalException(FatalErrorCode.InvalidArgument, exception);
+                throw new FatalException(FatalErrorCode.MalformedServiceURL, exception);
             }
         }
 

@@ -12,7 +12,7 @@ namespace ZalreNix
         internal Connection(Communicator communicator, ConnectionParameters connectionParams, Logger logger)
         {
             // Held weakly so an open connection does not keep a disposed communicator and its WCF
-            // client alive; once it is collected, requests fail with CommunicatorExpired.
+            // client alive; once it is collected, requests fail with ConnectionClosed.
             _communicatorRef = new WeakReference<Communicator>(communicator);
             _communicatorGuard = new object();
             _logger = logger ?? new Logger();
@@ -120,7 +120,7 @@ namespace ZalreNix
 
         /// <summary>
         /// Idempotent and thread-safe: the lock ensures only one caller detaches the communicator,
-        /// so CloseConnection runs at most once. Later requests throw CommunicatorExpired.
+        /// so CloseConnection runs at most once. Later requests throw ConnectionClosed.
         /// </summary>
         public void Close()
         {
@@ -164,7 +164,7 @@ namespace ZalreNix
 
             if (communicator == null)
             {
-                throw new CommunicatorException(CommunicatorErrorCode.CommunicatorExpired);
+                throw new CommunicatorException(CommunicatorErrorCode.ConnectionClosed);
             }
 
             string request = requestCreator();

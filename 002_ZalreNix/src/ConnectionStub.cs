@@ -17,7 +17,7 @@ namespace ZalreNix
         {
             return new MachineInfo
             {
-                MachineState = MachineState.Running,
+                MachineState = MachineState.Building,
                 BrirariaStatus = "Exposure",
                 CurrentJobInfo = null
             };
@@ -27,7 +27,7 @@ namespace ZalreNix
         {
             return new MachineInfo
                        {
-                           MachineState = MachineState.Running,
+                           MachineState = MachineState.Building,
                            BrirariaStatus = "Exposure",
                            CurrentJobInfo = new JobInfo
                                                 {

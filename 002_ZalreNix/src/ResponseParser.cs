@@ -9,7 +9,7 @@ namespace ZalreNix
 {
     /// <summary>
     /// Turns the machines' XML replies into contract objects; any failure in a public parse method
-    /// surfaces as a FatalException with ResponseParsingFailed.
+    /// surfaces as a FatalException with UnexpectedResponse.
     /// </summary>
     internal sealed class ResponseParser
     {
@@ -260,7 +260,7 @@ namespace ZalreNix
             catch(Exception exception)
             {
                 LogParsingError( exception );
-                throw new FatalException( FatalErrorCode.ResponseParsingFailed, exception );
+                throw new FatalException( FatalErrorCode.UnexpectedResponse, exception );
             }    
         }
 

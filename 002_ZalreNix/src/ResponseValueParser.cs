@@ -152,17 +152,17 @@ namespace ZalreNix
                     return MachineState.Idle;
 
                 case "job start":
-                    return MachineState.JobStart;
+                    return MachineState.Heating;
 
                 case "job end":
-                    return MachineState.JobEnd;
+                    return MachineState.CoolingDown;
 
                 case "recoating":
                 case "exposure":
                 case "next layer":
                 case "single exposure":
                 case "initial single exposure":
-                    return MachineState.Running;
+                    return MachineState.Building;
 
                 case "single exposure/interrupt":
                 case "recoating/interrupt":
@@ -170,7 +170,7 @@ namespace ZalreNix
                 case "next layer/interrupt":
                 case "job start/interrupt":
                 case "job end/interrupt":
-                    return MachineState.Interrupted;
+                    return MachineState.PrintingPaused;
 
                 case "":
                 case "unknown":
@@ -182,7 +182,7 @@ namespace ZalreNix
                     // the text holds.
                     if (valueString.ToLower(CultureInfo.InvariantCulture).Contains("reset interrupt"))
                     {
-                        return MachineState.Interrupted;
+                        return MachineState.PrintingPaused;
                     }
 
                     Logger.Warning("Unknown BRIRARIA machine status: {0}", valueString);
