@@ -22,16 +22,22 @@ public sealed class StandInService : IDisposable
 
     public StandInService()
     {
-        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/QueryService";
-        listener.Stop();
+        Url = "http://127.0.0.1:" + FreePort() + "/QueryService";
         _host = QueryServiceStandIn.QueryService.Start(Url, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
     }
 
     public void Dispose()
     {
         _host.Close();
+    }
+
+    public static int FreePort()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 }
 
@@ -63,11 +69,7 @@ public class CommunicatorTests : IClassFixture<StandInService>
         FatalException malformed = Assert.Throws<FatalException>(() => CommunicatorFactory.CreateCommunicator("not a url", TimeSpan.FromSeconds(5)));
         Assert.Equal(FatalErrorCode.MalformedServiceURL, malformed.ErrorCode);
 
-        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int freePort = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        FatalException missing = Assert.Throws<FatalException>(() => CommunicatorFactory.CreateCommunicator("http://127.0.0.1:" + freePort + "/QueryService", TimeSpan.FromSeconds(5)));
+        FatalException missing = Assert.Throws<FatalException>(() => CommunicatorFactory.CreateCommunicator("http://127.0.0.1:" + StandInService.FreePort() + "/QueryService", TimeSpan.FromSeconds(5)));
         Assert.Equal(FatalErrorCode.ServiceDoesNotExist, missing.ErrorCode);
     }
 
