@@ -74,6 +74,25 @@ public class CommunicatorTests : IClassFixture<StandInService>
     }
 
     [Fact]
+    public void CreateCommunicatorTimesOutWhenTheServiceStalls()
+    {
+        TcpListener stalled = new TcpListener(IPAddress.Loopback, 0);
+        stalled.Start();
+        try
+        {
+            string url = "http://127.0.0.1:" + ((IPEndPoint)stalled.LocalEndpoint).Port + "/QueryService";
+            DateTime start = DateTime.UtcNow;
+            CommunicatorException error = Assert.Throws<CommunicatorException>(() => CommunicatorFactory.CreateCommunicator(url, TimeSpan.FromSeconds(2)));
+            Assert.Equal(CommunicatorErrorCode.OperationTimeout, error.ErrorCode);
+            Assert.True(DateTime.UtcNow - start < TimeSpan.FromSeconds(10), "took " + (DateTime.UtcNow - start));
+        }
+        finally
+        {
+            stalled.Stop();
+        }
+    }
+
+    [Fact]
     public void CheckServiceAvailabilityPassesForTheService()
     {
         CommunicatorFactory.CheckServiceAvailability(_service.Url);

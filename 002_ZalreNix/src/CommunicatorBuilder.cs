@@ -117,9 +117,8 @@ namespace ZalreNix
                     if (!task.Wait((int)timeout.TotalMilliseconds, tokenSource.Token))
                     {
                         tokenSource.Cancel();
-                        // Waits for the cancelled task to finish so it is not left running after
-                        // the method returns.
-                        task.Wait();
+                        // The metadata request takes no token and cannot be cancelled: it is left
+                        // to end on its own rather than waited on past the timeout.
                         exception = new TimeoutException("Querying service metadata is timed out");
                     }
                     else if (task.Status != System.Threading.Tasks.TaskStatus.RanToCompletion)
