@@ -11,10 +11,10 @@ namespace ZalreNix
     /// </summary>
     internal sealed class CommunicatorBuilder
     {
-        internal static Communicator BuildComminucator(string queryServiceName, Logger logger, TimeSpan timeout)
+        internal static Communicator BuildCommunicator(string queryServiceName, Logger logger, TimeSpan timeout)
         {
             CommunicatorBuilder builder = new CommunicatorBuilder(queryServiceName, logger);
-            return builder.BuildComminucator(timeout);
+            return builder.BuildCommunicator(timeout);
         }
 
         private CommunicatorBuilder(string queryServiceName, Logger logger)
@@ -23,7 +23,7 @@ namespace ZalreNix
             _logger = logger ?? new Logger();
         }
 
-        private Communicator BuildComminucator(TimeSpan timeout)
+        private Communicator BuildCommunicator(TimeSpan timeout)
         {
             _logger.Trace("Creating client of service: '{0}'", _queryServiceName);
 
@@ -79,10 +79,10 @@ namespace ZalreNix
             {
                 return QueryServiceMetadataSet(serviceMexUri, timeout);
             }
-            catch (TimeoutException exteption)
+            catch (TimeoutException exception)
             {
-                LogBuildingError(exteption);
-                throw new CommunicatorException(CommunicatorErrorCode.OperationTimeout, exteption);
+                LogBuildingError(exception);
+                throw new CommunicatorException(CommunicatorErrorCode.OperationTimeout, exception);
             }
             catch (Exception exception)
             {

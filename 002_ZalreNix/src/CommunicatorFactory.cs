@@ -19,7 +19,7 @@ namespace ZalreNix
         /// <exception cref="FatalException"></exception>
         public static ICommunicator CreateCommunicator(string queryServiceName, TimeSpan timeout, Logger logger)
         {
-            return CommunicatorBuilder.BuildComminucator(queryServiceName, logger, timeout);
+            return CommunicatorBuilder.BuildCommunicator(queryServiceName, logger, timeout);
         }
 
         /// <summary>
