@@ -86,7 +86,7 @@ namespace ZalreNix
         {
             return
                 DateTime.SpecifyKind(
-                    ParseValue(valueString => DateTime.Parse((valueString.Trim()), CultureInfo.InvariantCulture)).AddHours(
+                    ParseValue(valueString => DateTime.Parse(valueString.Trim(), CultureInfo.InvariantCulture)).AddHours(
                         ResponseParserParams.GetDifferenceFromHostToUTC()), DateTimeKind.Utc);
         }
 
